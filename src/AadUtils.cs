@@ -281,14 +281,11 @@ namespace AadUtilities
                 appBuilder.WithAzureRegion(aadConfiguration.AadEndpointRegion);
             }
 
-            var application = appBuilder.Build()
+            return appBuilder.Build()
                 .AddInMemoryTokenCache()
-            .AcquireTokenForClient(scopes)
-            .WithSendX5C(true)
-            .WithCorrelationId(correlationId);
-
-            return application;
-
+                .AcquireTokenForClient(scopes)
+                .WithSendX5C(true)
+                .WithCorrelationId(correlationId);
         }
     }
 }
